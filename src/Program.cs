@@ -125,12 +125,12 @@ namespace SetPathEnvVar
                     if (VarAction == Action.add)
                     {
                         VarAction = Action.append;
-                        Console.Write("Cannot add PATH variable. Changing action to "+VarAction);
+                        Console.WriteLine("Cannot add PATH variable. Changing action to "+VarAction);
                     }
                     else if (VarAction == Action.delete)
                     {
                         VarAction = Action.remove;
-                        Console.Write("Cannot delete PATH variable. Changing action to " + VarAction);
+                        Console.WriteLine("Cannot delete PATH variable. Changing action to " + VarAction);
                     }
                 }
                 // set new value
