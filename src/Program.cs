@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Threading;
 
@@ -112,7 +113,7 @@ namespace SetPathEnvVar
                         Console.WriteLine("Variable not found. Changing action to " + VarAction + ".");
                     }
                 }
-                else if (string.IsNullOrEmpty(curvalue))
+                else if (string.IsNullOrEmpty(curvalue) && (VarAction == Action.add || VarAction == Action.append))
                 {
                     // exists but empty
                     VarAction = Action.add;
@@ -148,24 +149,25 @@ namespace SetPathEnvVar
                         newValue = null;
                         break;
                     case Action.remove:
-                        // This is a plain substring match, not a match on whole ';'-separated
-                        // entries, and only the first occurrence is removed. Example: removing
-                        // "C:\b" from "C:\a;C:\b" leaves "C:\a;", with the separator kept.
-                        if (!curvalue.Contains(VarValue)) {
+                        // PATH is matched on whole ';'-separated entries, and the entry goes with its
+                        // separator: removing "C:\b" from "C:\b2;C:\b" leaves "C:\b2". Other variables
+                        // are matched on a plain substring. Only the first occurrence is removed.
+                        var entries = new List<string>(curvalue.Split(';'));
+                        if (IsPathVar ? !entries.Remove(VarValue.Trim(';')) : !curvalue.Contains(VarValue)) {
                             Console.WriteLine("Value not found in content of current setting. Taking no VarAction.");
                             int waittime = 0;
                             Thread.Sleep(waittime);
                             return 0;
                         }
                         int pos = curvalue.IndexOf(VarValue);
-                        newValue = curvalue.Remove(pos, VarValue.Length);
+                        newValue = IsPathVar ? string.Join(";", entries) : curvalue.Remove(pos, VarValue.Length);
                         break;
                     case Action.append:
                         if (IsPathVar)
                         {
-                            // PATH is never appended to twice with a value it already contains as
-                            // a substring; the tool exits with 0 and writes nothing.
-                            if (curvalue.Contains(VarValue))
+                            // PATH is never appended to twice with a value it already holds as a
+                            // whole entry; the tool exits with 0 and writes nothing.
+                            if (new List<string>(curvalue.Split(';')).Contains(VarValue.Trim(';')))
                             {
                                 Console.WriteLine("Path already contains this value");
                                 int waittime = 0;

@@ -81,6 +81,7 @@ namespace SetPathEnvVar.Tests
         [InlineData("Path", @"C:\a", @"C:\b", @"C:\a;C:\b")]
         [InlineData("Path", @"C:\a", @";C:\b", @"C:\a;C:\b")]
         [InlineData("Path", @"C:\a;C:\b", @"C:\b", @"C:\a;C:\b")]
+        [InlineData("Path", @"C:\b2", @"C:\b", @"C:\b2;C:\b")]
         public void Append(string name, string initial, string value, string expected)
         {
             Assert.Equal(expected, Change(name, "append", initial, value).Value);
@@ -105,7 +106,7 @@ namespace SetPathEnvVar.Tests
 
         [Theory]
         [InlineData("add", @"C:\a", @"C:\b", @"C:\a;C:\b", "append")]
-        [InlineData("delete", @"C:\a;C:\b", @"C:\b", @"C:\a;", "remove")]
+        [InlineData("delete", @"C:\b2;C:\b", @"C:\b", @"C:\b2", "remove")]
         public void PathWithValueOnlyChangesTheGivenValue(string action, string initial, string value, string expected, string newAction)
         {
             var (result, output) = Change("Path", action, initial, value);
