@@ -149,9 +149,11 @@ namespace SetPathEnvVar
                         newValue = null;
                         break;
                     case Action.remove:
-                        // PATH is matched on whole ';'-separated entries, and the entry goes with its
-                        // separator: removing "C:\b" from "C:\b2;C:\b" leaves "C:\b2". Other variables
-                        // are matched on a plain substring. Only the first occurrence is removed.
+                        // This is a plain substring match, not a match on whole ';'-separated
+                        // entries, and only the first occurrence is removed. Example: removing
+                        // "C:\b" from "C:\a;C:\b" leaves "C:\a;", with the separator kept.
+                        // PATH alone is matched on whole entries, and the entry goes with its
+                        // separator: removing "C:\b" from "C:\b2;C:\b" leaves "C:\b2".
                         var entries = new List<string>(curvalue.Split(';'));
                         if (IsPathVar ? !entries.Remove(VarValue.Trim(';')) : !curvalue.Contains(VarValue)) {
                             Console.WriteLine("Value not found in content of current setting. Taking no VarAction.");
@@ -165,8 +167,8 @@ namespace SetPathEnvVar
                     case Action.append:
                         if (IsPathVar)
                         {
-                            // PATH is never appended to twice with a value it already holds as a
-                            // whole entry; the tool exits with 0 and writes nothing.
+                            // PATH is never appended to twice with a value it already contains as
+                            // a whole entry; the tool exits with 0 and writes nothing.
                             if (new List<string>(curvalue.Split(';')).Contains(VarValue.Trim(';')))
                             {
                                 Console.WriteLine("Path already contains this value");
