@@ -15,6 +15,7 @@ namespace SetPathEnvVar
         private static int WM_SETTINGCHANGE = 0x001a;
         private static uint SMTO_ABORTIFHUNG = 0x0002;
         private static bool IsPathVar = false;
+        private static int waittime = 0;
         public enum Action { add, remove, append, delete };
         [DllImport("user32.dll", SetLastError = true, CharSet = CharSet.Auto)]
         private static extern IntPtr SendMessageTimeout(
@@ -84,7 +85,6 @@ namespace SetPathEnvVar
             {
                 if (!ReadFlags(args))
                 {
-                    int waittime = 0;
                     Thread.Sleep(waittime);
                     return -1;
                 }
@@ -103,7 +103,6 @@ namespace SetPathEnvVar
                         // no need to delete
                         Console.WriteLine("Variable not found. Taking no action");
                         // exit
-                        int waittime = 0;
                         Thread.Sleep(waittime);
                         return 0;
                     }
@@ -157,7 +156,6 @@ namespace SetPathEnvVar
                         var entries = new List<string>(curvalue.Split(';'));
                         if (IsPathVar ? !entries.Remove(VarValue.Trim(';')) : !curvalue.Contains(VarValue)) {
                             Console.WriteLine("Value not found in content of current setting. Taking no VarAction.");
-                            int waittime = 0;
                             Thread.Sleep(waittime);
                             return 0;
                         }
@@ -172,7 +170,6 @@ namespace SetPathEnvVar
                             if (new List<string>(curvalue.Split(';')).Contains(VarValue.Trim(';')))
                             {
                                 Console.WriteLine("Path already contains this value");
-                                int waittime = 0;
                                 Thread.Sleep(waittime);
                                 return 0;
                             }
@@ -201,20 +198,14 @@ namespace SetPathEnvVar
                     100, 
                     IntPtr.Zero);
                 Console.WriteLine("Complete");
-                {
-                    int waittime = 0;
-                    Thread.Sleep(waittime);
-                }
+                Thread.Sleep(waittime);
                 return 0;
             }
             catch (Exception err)
             {
                 Console.WriteLine(err);
             }
-            {
-                int waittime = 0;
-                Thread.Sleep(waittime);
-            }
+            Thread.Sleep(waittime);
             return -1;
         }
 
